@@ -10,7 +10,7 @@ namespace BailianDeepSeekDemo
     public class DeepSeekMultiTurnClient
     {
         private const string ApiKey = "YOUR_API_KEY";
-        private const string ApiUrl = "https://dashscope.aliyuncs.com/compatible-mode/v1/chat/completions";
+        private static readonly string ApiUrl = Environment.GetEnvironmentVariable("CHAT_API_URL") ?? "https://dashscope.aliyuncs.com/compatible-mode/v1/chat/completions";
         private readonly HttpClient _httpClient;
 
         // 存储多轮对话历史（上下文）
@@ -158,15 +158,19 @@ namespace BailianDeepSeekDemo
                 while (true)
                 {
                     sc.Write("\n用户：");
-                    // At end of input ReadLine returns null, and the null reaches the blank check
-                    // below.
+                    // At end of input ReadLine returns null, which ends the loop as exit does.
                     string userInput = sc.ReadLine()?.Trim();
 
                     // This runs before the blank check and after trimming, so " Exit " also quits.
-                    if (string.Equals(userInput, "exit", StringComparison.OrdinalIgnoreCase))
+                    if (userInput == null || string.Equals(userInput, "exit", StringComparison.OrdinalIgnoreCase))
                     {
                         sc.WriteLine("再见！");
                         break;
+                    }
+                    if (string.Equals(userInput, "reset", StringComparison.OrdinalIgnoreCase))
+                    {
+                        chatClient.ResetConversation();
+                        continue;
                     }
                     if (string.IsNullOrWhiteSpace(userInput))
                     {
