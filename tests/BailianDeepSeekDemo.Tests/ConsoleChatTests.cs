@@ -41,14 +41,13 @@ namespace BailianDeepSeekDemo.Tests
 
         internal static ProcessStartInfo Dotnet(string dll, string argument = "")
         {
-            var info = new ProcessStartInfo("dotnet", $"{Path.Combine(AppContext.BaseDirectory, dll)} {argument}")
+            return new ProcessStartInfo("dotnet", $"{Path.Combine(AppContext.BaseDirectory, dll)} {argument}")
             {
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true,
                 StandardInputEncoding = new UTF8Encoding(false),
                 StandardOutputEncoding = Encoding.UTF8,
             };
-            return info;
         }
 
         private string Chat(string path, string input)
